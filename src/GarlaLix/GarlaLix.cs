@@ -1018,7 +1018,7 @@ namespace GarlaLix
                     this.EventLog.WriteEntry("Your License is invalid, please visit http://www.printer-tools.example to purchase a license.", EventLogEntryType.Error);
                     this.Stop();
                 }
-                if (SyteRix.Reg_Enum.UNKNOWN_ERROR == regenum)
+                if (SyteRix.Reg_Enum.KEY_STATUS_UNKNOWN == regenum)
                 {
                     this.LicenseIsValid = false;
                     this.EventLog.WriteEntry("An unknown license error has occured, please visit http://www.printer-tools.example to purchase a license.", EventLogEntryType.Error);
