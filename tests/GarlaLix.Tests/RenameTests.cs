@@ -1,3 +1,4 @@
+using Microsoft.Win32;
 using Xunit;
 using Service = global::GarlaLix.GarlaLix;
 
@@ -37,6 +38,64 @@ namespace GarlaLix.Tests
             Assert.Equal(-1, sessId);
             Assert.Equal("Laser (from PC)", NewName(service, "Laser (from PC)", out sessId));
             Assert.Equal(-1, sessId);
+        }
+
+        [Fact]
+        public void RedirectedPrinterIsRenamedOnceAndFiltersAreKept()
+        {
+            TestHost.Sessions("12\tjdoe\tPC7");
+            TestHost.Printers("HP 4000 (from PC7) in session 12\tHP LaserJet\tTS001",
+                "Local (from PC7) in session 12\tGeneric\tLPT1:",
+                "Label (from PC7) in session 12\tZebra ZPL\tTS002");
+            Service service = TestHost.NewService("NamingFormat", "%printername% (%username%)", "OnlyRenTS", "1",
+                "DoNotRenList", new[] { "Zebra ZPL" }, "DebugMode", "1");
+
+            TestHost.Call(service, "mDoRenames");
+            Assert.Equal(new[] { "HP 4000 (jdoe)\tHP LaserJet\tTS001",
+                "Local (from PC7) in session 12\tGeneric\tLPT1:",
+                "Label (from PC7) in session 12\tZebra ZPL\tTS002" }, TestHost.Printers());
+
+            TestHost.Printers("HP 4000 (jdoe)\tHP LaserJet\tTS001", "Scanner (from PC7) in session 12\tHP LaserJet\tTS003");
+            TestHost.Call(service, "mDoRenames");
+            string[] log = TestHost.EventLogMessages();
+            Assert.Contains("Have Current Name: Scanner (from PC7) in session 12", log);
+            Assert.DoesNotContain("Have Current Name: HP 4000 (jdoe)", log);
+        }
+
+        [Fact]
+        public void NameClashDeletesTheHolderOrAppendsTheSuffix()
+        {
+            TestHost.Sessions("12\tjdoe\tPC7");
+            string[] printers = { "Laser (jdoe)\tHP LaserJet\tTS009", "Laser (from PC7) in session 12\tHP LaserJet\tTS001" };
+            TestHost.Printers(printers);
+            TestHost.Call(TestHost.NewService("NamingFormat", "%printername% (%username%)", "DeleteDuplicates", "1"), "mDoRenames");
+            Assert.Equal(new[] { "Laser (jdoe)\tHP LaserJet\tTS001" }, TestHost.Printers());
+
+            TestHost.Printers(printers);
+            TestHost.Call(TestHost.NewService("NamingFormat", "%printername% (%username%)", "DeleteDuplicates", "0",
+                "AppendToDuplicates", "- Dup"), "mDoRenames");
+            Assert.Equal(new[] { "Laser (jdoe)\tHP LaserJet\tTS009", "Laser (jdoe) - Dup\tHP LaserJet\tTS001" }, TestHost.Printers());
+        }
+
+        [Fact]
+        public void SessionDefaultPrinterFollowsTheRename()
+        {
+            const string windows = @"S-1-1-0\Software\Microsoft\Windows NT\CurrentVersion\Windows";
+            TestHost.Sessions("14\tEveryone\tTHIN3");
+            TestHost.Printers("Laser (from THIN3) in session 14\tHP LaserJet\tTS004");
+            Registry.Users.CreateSubKey(windows).SetValue("Device", "Laser on THIN3,winspool,Ne00:");
+            foreach (string session in new[] { "14", "15" })
+            {
+                Registry.Users.CreateSubKey(windows + @"\SessionDefaultDevices\" + session).SetValue("Device", "Laser (from THIN3) in session 14,winspool,Ne00:");
+            }
+
+            TestHost.Call(TestHost.NewService("NamingFormat", "%printername% on %hostname%"), "mDoRenames");
+
+            Assert.Equal(new[] { "Laser on THIN3\tHP LaserJet\tTS004" }, TestHost.Printers());
+            foreach (string session in new[] { "14", "15" })
+            {
+                Assert.Equal("Laser on THIN3,winspool,Ne00:", Registry.Users.OpenSubKey(windows + @"\SessionDefaultDevices\" + session).GetValue("Device"));
+            }
         }
     }
 }

@@ -29,9 +29,19 @@ namespace GarlaLix.Tests
             Environment.SetEnvironmentVariable("WIN32_PRINTERS", Path.Combine(Folder, "printers.txt"));
         }
 
-        /// <summary>A new service over the given settings, with an empty event log.</summary>
+        private static global::GarlaLix.GarlaLix mRunning;
+
+        /// <summary>
+        /// A new service over the given settings (name, value pairs), with an empty event log,
+        /// started as the SCM starts it. The one started before is stopped, so that no other
+        /// service's timer runs.
+        /// </summary>
         internal static global::GarlaLix.GarlaLix NewService(params object[] settings)
         {
+            if (mRunning != null)
+            {
+                Call(mRunning, "OnStop");
+            }
             Registry.LocalMachine.DeleteSubKeyTree(SettingsKey, false);
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey))
             {
@@ -44,7 +54,9 @@ namespace GarlaLix.Tests
             {
                 new EventLog("Application").Clear();
             }
-            return new global::GarlaLix.GarlaLix();
+            mRunning = new global::GarlaLix.GarlaLix();
+            Call(mRunning, "OnStart", new object[] { new string[0] });
+            return mRunning;
         }
 
         internal static void Sessions(params string[] lines)
