@@ -160,6 +160,7 @@ namespace GarlaLix
 
         public GarlaLix()
         {
+            InitializeComponent();
             this.ServiceName = "GarlaLix Service";
             this.EventLog.Source = "GarlaLix Service";
             this.EventLog.Log = "Application";

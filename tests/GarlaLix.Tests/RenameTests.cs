@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 using Service = global::GarlaLix.GarlaLix;
@@ -62,19 +63,21 @@ namespace GarlaLix.Tests
             Assert.DoesNotContain("Have Current Name: HP 4000 (jdoe)", log);
         }
 
-        [Fact]
-        public void NameClashDeletesTheHolderOrAppendsTheSuffix()
+        [Theory]
+        [InlineData(null, null, "Laser (jdoe)\tHP LaserJet\tTS001", null)]
+        [InlineData("1", null, "Laser (jdoe)\tHP LaserJet\tTS001", null)]
+        [InlineData("0", null, "Laser (jdoe)\tHP LaserJet\tTS009", "Laser (jdoe) - Duplicate\tHP LaserJet\tTS001")]
+        [InlineData("0", "- Dup", "Laser (jdoe)\tHP LaserJet\tTS009", "Laser (jdoe) - Dup\tHP LaserJet\tTS001")]
+        public void NameClashDeletesTheHolderOrAppendsTheSuffix(string deleteDuplicates, string appendToDuplicates, string first, string second)
         {
             TestHost.Sessions("12\tjdoe\tPC7");
-            string[] printers = { "Laser (jdoe)\tHP LaserJet\tTS009", "Laser (from PC7) in session 12\tHP LaserJet\tTS001" };
-            TestHost.Printers(printers);
-            TestHost.Call(TestHost.NewService("NamingFormat", "%printername% (%username%)", "DeleteDuplicates", "1"), "mDoRenames");
-            Assert.Equal(new[] { "Laser (jdoe)\tHP LaserJet\tTS001" }, TestHost.Printers());
+            TestHost.Printers("Laser (jdoe)\tHP LaserJet\tTS009", "Laser (from PC7) in session 12\tHP LaserJet\tTS001");
+            Service service = TestHost.NewService("NamingFormat", "%printername% (%username%)",
+                "DeleteDuplicates", deleteDuplicates, "AppendToDuplicates", appendToDuplicates);
 
-            TestHost.Printers(printers);
-            TestHost.Call(TestHost.NewService("NamingFormat", "%printername% (%username%)", "DeleteDuplicates", "0",
-                "AppendToDuplicates", "- Dup"), "mDoRenames");
-            Assert.Equal(new[] { "Laser (jdoe)\tHP LaserJet\tTS009", "Laser (jdoe) - Dup\tHP LaserJet\tTS001" }, TestHost.Printers());
+            TestHost.Call(service, "mDoRenames");
+
+            Assert.Equal(new[] { first, second }.Where(line => line != null), TestHost.Printers());
         }
 
         [Fact]

@@ -32,7 +32,7 @@ namespace GarlaLix.Tests
         private static global::GarlaLix.GarlaLix mRunning;
 
         /// <summary>
-        /// A new service over the given settings (name, value pairs), with an empty event log,
+        /// A new service over the given settings (name, value pairs; a null value is left out), with an empty event log,
         /// started as the SCM starts it. The one started before is stopped, so that no other
         /// service's timer runs.
         /// </summary>
@@ -47,7 +47,10 @@ namespace GarlaLix.Tests
             {
                 for (int i = 0; i < settings.Length; i += 2)
                 {
-                    key.SetValue((string)settings[i], settings[i + 1]);
+                    if (settings[i + 1] != null)
+                    {
+                        key.SetValue((string)settings[i], settings[i + 1]);
+                    }
                 }
             }
             if (EventLog.Exists("Application"))
