@@ -17,7 +17,7 @@ namespace GarlaLix.Tests
     /// </summary>
     internal static class TestHost
     {
-        internal static readonly string Folder = Path.Combine(Path.GetTempPath(), "garlalix-tests-" + Guid.NewGuid().ToString("N"));
+        private static readonly string Folder = Path.Combine(Path.GetTempPath(), "garlalix-tests-" + Guid.NewGuid().ToString("N"));
         internal const string SettingsKey = @"Software\Garvinix Technologies\GarlaLix";
 
         static TestHost()
@@ -32,9 +32,9 @@ namespace GarlaLix.Tests
         private static global::GarlaLix.GarlaLix mRunning;
 
         /// <summary>
-        /// A new service over the given settings (name, value pairs; a null value is left out), with an empty event log,
-        /// started as the SCM starts it. The one started before is stopped, so that no other
-        /// service's timer runs.
+        /// A new service over the given settings (name, value pairs; a null value is left out),
+        /// with an empty event log, started as the SCM starts it. The one started before is
+        /// stopped, so that no other service's timer runs.
         /// </summary>
         internal static global::GarlaLix.GarlaLix NewService(params object[] settings)
         {
