@@ -65,7 +65,7 @@ namespace System.Management
     public class ManagementBaseObject
     {
         // WMI property names are case-insensitive.
-        protected readonly Dictionary<string, object> mProperties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, object> mProperties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         public object this[string propertyName]
         {
@@ -174,17 +174,24 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             Match where = Regex.Match(mQuery.QueryString, @"\sWHERE\s(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            MatchCollection conditions = Regex.Matches(where.Success ? where.Groups[1].Value : "",
-                @"\G\s*(?:AND\s+)?(\w+)\s*(LIKE|!=|=)\s*'((?:[^'\\]|\\.)*)'\s*", RegexOptions.IgnoreCase);
-            if (conditions.Cast<Match>().Sum(c => c.Length) != (where.Success ? where.Groups[1].Length : 0))
+            string clause = where.Success ? where.Groups[1].Value : "";
+            List<Match> conditions = Regex.Matches(clause, @"\G\s*(?:AND\s+)?(\w+)\s*(LIKE|!=|=)\s*'((?:[^'\\]|\\.)*)'\s*", RegexOptions.IgnoreCase)
+                .Cast<Match>().ToList();
+            if (conditions.Sum(c => c.Length) != clause.Length)
             {
                 throw new ArgumentException("Invalid query: " + mQuery.QueryString);
             }
+            var tests = conditions.Select(c => new
+            {
+                Property = c.Groups[1].Value,
+                Op = c.Groups[2].Value.ToUpperInvariant(),
+                Value = Regex.Replace(c.Groups[3].Value, @"\\(.)", "$1")
+            }).ToList();
             List<ManagementObject> found = new List<ManagementObject>();
             foreach (string[] printer in Printers.Read())
             {
                 ManagementObject item = new ManagementObject(printer);
-                if (conditions.Cast<Match>().All(c => Meets(item[c.Groups[1].Value].ToString(), c.Groups[2].Value.ToUpperInvariant(), Regex.Replace(c.Groups[3].Value, @"\\(.)", "$1"))))
+                if (tests.All(t => Meets(item[t.Property].ToString(), t.Op, t.Value)))
                 {
                     found.Add(item);
                 }
