@@ -41,6 +41,8 @@ namespace GarlaLix
         /// LogoutUser removes entries by the same session id text, so both must use this format.
         /// </summary>
         private List<KeyValuePair<string, string>> mRenamedPrinters;
+        // Timer passes and the SCM's controls and session changes reach the list on different threads.
+        private readonly object mRenamedPrintersLock = new object();
         private DateTime mLastLogin;
         private int TimerInterval = 10000;
         private bool mCurrentlyRunning = false;
@@ -443,19 +445,22 @@ namespace GarlaLix
                 // Left null when nothing has been renamed. A null concatenates as nothing, so the
                 // query gets no extra clause.
                 String DeviceExcludes2 = null;
-                if (this.mRenamedPrinters.Count > 0)
+                lock (mRenamedPrintersLock)
                 {
-                    String[] DevIds = new String[this.mRenamedPrinters.Count];
-                    int DevIdIdx = 0;
-                    DeviceExcludes2 = " AND DeviceID != '";
-                    foreach (KeyValuePair<string, string> pair in this.mRenamedPrinters)
+                    if (this.mRenamedPrinters.Count > 0)
                     {
-                        DevIds.SetValue(EscapeWql(pair.Value) + "'", DevIdIdx);
-                        DevIdIdx++;
+                        String[] DevIds = new String[this.mRenamedPrinters.Count];
+                        int DevIdIdx = 0;
+                        DeviceExcludes2 = " AND DeviceID != '";
+                        foreach (KeyValuePair<string, string> pair in this.mRenamedPrinters)
+                        {
+                            DevIds.SetValue(EscapeWql(pair.Value) + "'", DevIdIdx);
+                            DevIdIdx++;
+                        }
+                        // The prefix before the first name is set above, and Join puts it between the
+                        // others. Names A and B give " AND DeviceID != 'A' AND DeviceID != 'B'".
+                        DeviceExcludes2 += String.Join(" AND DeviceID != '", DevIds);
                     }
-                    // The prefix before the first name is set above, and Join puts it between the
-                    // others. Names A and B give " AND DeviceID != 'A' AND DeviceID != 'B'".
-                    DeviceExcludes2 += String.Join(" AND DeviceID != '", DevIds);
                 }
 
                 String DeviceExcludes = null;
@@ -915,9 +920,11 @@ namespace GarlaLix
                                 // 5 is the position of UserName in WTSInfoClass.
                                 if (WTSQuerySessionInformation(hServer, wsi.SessionId, 5, ref wstring, ref bytes))
                                 {
+                                    string info = Marshal.PtrToStringAuto(wstring);
+                                    WTSFreeMemory(wstring);
                                     WTSFreeMemory(ptrSrt);
                                     WTSCloseServer(hServer);
-                                    return Marshal.PtrToStringAuto(wstring);
+                                    return info;
                                 }
                             }
                             if (request_type == Requests.Hostname)
@@ -929,16 +936,21 @@ namespace GarlaLix
                                 // 10 is the position of ClientName in WTSInfoClass.
                                 if (WTSQuerySessionInformation(hServer, wsi.SessionId, 10, ref wstring, ref bytes))
                                 {
+                                    string info = Marshal.PtrToStringAuto(wstring);
+                                    WTSFreeMemory(wstring);
                                     WTSFreeMemory(ptrSrt);
                                     WTSCloseServer(hServer);
-                                    return Marshal.PtrToStringAuto(wstring);
+                                    return info;
                                 }
                             }
                         }
                     }
                     // Also reached when the session exists but the query fails.
+                    WTSFreeMemory(ptrSrt);
+                    WTSCloseServer(hServer);
                     return "Unknown";
                 }
+                WTSCloseServer(hServer);
                 return "Unknown";
             }
             catch (Exception)
@@ -1042,9 +1054,12 @@ namespace GarlaLix
                 KeyValuePair<String, String> make_pair = new KeyValuePair<String, String>(SID, PrinterName);
                 // KeyValuePair equality compares both fields by value, so the same session and
                 // name is stored once.
-                if (!mRenamedPrinters.Contains(make_pair))
+                lock (mRenamedPrintersLock)
                 {
-                    mRenamedPrinters.Add(make_pair);
+                    if (!mRenamedPrinters.Contains(make_pair))
+                    {
+                        mRenamedPrinters.Add(make_pair);
+                    }
                 }
             }
             catch (Exception)
@@ -1062,12 +1077,15 @@ namespace GarlaLix
             // remove sid entries from dataset list
             try
             {
-                // Walks backwards so RemoveAt does not shift entries not yet checked.
-                for (int xx = (mRenamedPrinters.Count - 1); xx >= 0; xx--)
+                lock (mRenamedPrintersLock)
                 {
-                    if (mRenamedPrinters[xx].Key == sid)
+                    // Walks backwards so RemoveAt does not shift entries not yet checked.
+                    for (int xx = (mRenamedPrinters.Count - 1); xx >= 0; xx--)
                     {
-                        mRenamedPrinters.RemoveAt(xx);
+                        if (mRenamedPrinters[xx].Key == sid)
+                        {
+                            mRenamedPrinters.RemoveAt(xx);
+                        }
                     }
                 }
             }
@@ -1082,9 +1100,12 @@ namespace GarlaLix
             {
                 // A null RenList concatenates as empty. Each line is "session id - printer name".
                 string RenList = null;
-                foreach (KeyValuePair<String, String> pair in mRenamedPrinters)
+                lock (mRenamedPrintersLock)
                 {
-                    RenList = RenList + pair.Key + " - " + pair.Value + "\r\n";
+                    foreach (KeyValuePair<String, String> pair in mRenamedPrinters)
+                    {
+                        RenList = RenList + pair.Key + " - " + pair.Value + "\r\n";
+                    }
                 }
                 EventLog.WriteEntry("Current printers list in the RenamedPrinterList:\r\n" + RenList, EventLogEntryType.Information);
             }
