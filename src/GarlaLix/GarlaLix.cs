@@ -1047,11 +1047,11 @@ namespace GarlaLix
                 this.EventLog.WriteEntry("Failed to read the registration information from the registry.", EventLogEntryType.Error);
             }
         }
-        private void SetPrinterRenamed(string SID,string PrinterName)
+        private void SetPrinterRenamed(string sessId,string PrinterName)
         {
             try
             {
-                KeyValuePair<String, String> make_pair = new KeyValuePair<String, String>(SID, PrinterName);
+                KeyValuePair<String, String> make_pair = new KeyValuePair<String, String>(sessId, PrinterName);
                 // KeyValuePair equality compares both fields by value, so the same session and
                 // name is stored once.
                 lock (mRenamedPrintersLock)
@@ -1067,14 +1067,14 @@ namespace GarlaLix
                 this.EventLog.WriteEntry("Failed to SetPrinterRenamed.", EventLogEntryType.Error);
             }
         }
-        private bool GetPrinterRenamed(string sid, string PrinterName)
+        private bool GetPrinterRenamed(string sessId, string PrinterName)
         {
-            KeyValuePair<String, String> make_pair = new KeyValuePair<String, String>(sid, PrinterName);
+            KeyValuePair<String, String> make_pair = new KeyValuePair<String, String>(sessId, PrinterName);
             return mRenamedPrinters.Contains(make_pair);
         }
-        private void LogoutUser(string sid)
+        private void LogoutUser(string sessId)
         {
-            // remove sid entries from dataset list
+            // remove the session's entries from the renamed printers list
             try
             {
                 lock (mRenamedPrintersLock)
@@ -1082,7 +1082,7 @@ namespace GarlaLix
                     // Walks backwards so RemoveAt does not shift entries not yet checked.
                     for (int xx = (mRenamedPrinters.Count - 1); xx >= 0; xx--)
                     {
-                        if (mRenamedPrinters[xx].Key == sid)
+                        if (mRenamedPrinters[xx].Key == sessId)
                         {
                             mRenamedPrinters.RemoveAt(xx);
                         }
