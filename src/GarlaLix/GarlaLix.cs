@@ -105,8 +105,8 @@ namespace GarlaLix
         }
 
         /// <summary>
-        /// Values are positional. The numbers 5 and 10 passed in GetSessionInfo depend on this
-        /// order.
+        /// Values are positional and passed to WTSQuerySessionInformation as numbers, so the order
+        /// must stay.
         /// </summary>
         private enum WTSInfoClass
         {
@@ -882,9 +882,9 @@ namespace GarlaLix
         {
             Int32 bytes = 0;
             IntPtr wstring = IntPtr.Zero;
-            IntPtr ptrSrt = IntPtr.Zero;
+            IntPtr ptrStart = IntPtr.Zero;
 
-            Int32 dataSize = 0;
+            Int32 sessionCount = 0;
             Int64 dataOffset = 0;
 
             IntPtr hServer = IntPtr.Zero;
@@ -895,13 +895,12 @@ namespace GarlaLix
             try
             {
                 hServer = WTSOpenServer("localhost");
-                if (WTSEnumerateSessions(hServer, 0, 1, ref si, ref dataSize))
+                if (WTSEnumerateSessions(hServer, 0, 1, ref si, ref sessionCount))
                 {
                     // si is advanced through the array below. The start pointer is kept because
                     // WTSFreeMemory must get the address the API returned.
-                    ptrSrt = si;
-                    // dataSize is the number of session entries, not a byte count.
-                    for (Int32 offset = 0; offset < dataSize; offset++)
+                    ptrStart = si;
+                    for (Int32 offset = 0; offset < sessionCount; offset++)
                     {
                         wsi = (WTSSessionInfo)Marshal.PtrToStructure(si, typeof(WTSSessionInfo));
                         // Steps to the next entry by the marshalled struct size: 12 bytes in a
@@ -917,12 +916,11 @@ namespace GarlaLix
                                 {
                                     this.EventLog.WriteEntry("Attempting to get the Username from session id: " + session_id);
                                 }
-                                // 5 is the position of UserName in WTSInfoClass.
-                                if (WTSQuerySessionInformation(hServer, wsi.SessionId, 5, ref wstring, ref bytes))
+                                if (WTSQuerySessionInformation(hServer, wsi.SessionId, (Int32)WTSInfoClass.UserName, ref wstring, ref bytes))
                                 {
                                     string info = Marshal.PtrToStringAuto(wstring);
                                     WTSFreeMemory(wstring);
-                                    WTSFreeMemory(ptrSrt);
+                                    WTSFreeMemory(ptrStart);
                                     WTSCloseServer(hServer);
                                     return info;
                                 }
@@ -933,12 +931,11 @@ namespace GarlaLix
                                 {
                                     this.EventLog.WriteEntry("Attempting to get the Hostname from session id: " + session_id);
                                 }
-                                // 10 is the position of ClientName in WTSInfoClass.
-                                if (WTSQuerySessionInformation(hServer, wsi.SessionId, 10, ref wstring, ref bytes))
+                                if (WTSQuerySessionInformation(hServer, wsi.SessionId, (Int32)WTSInfoClass.ClientName, ref wstring, ref bytes))
                                 {
                                     string info = Marshal.PtrToStringAuto(wstring);
                                     WTSFreeMemory(wstring);
-                                    WTSFreeMemory(ptrSrt);
+                                    WTSFreeMemory(ptrStart);
                                     WTSCloseServer(hServer);
                                     return info;
                                 }
@@ -946,7 +943,7 @@ namespace GarlaLix
                         }
                     }
                     // Also reached when the session exists but the query fails.
-                    WTSFreeMemory(ptrSrt);
+                    WTSFreeMemory(ptrStart);
                     WTSCloseServer(hServer);
                     return "Unknown";
                 }
@@ -955,7 +952,7 @@ namespace GarlaLix
             }
             catch (Exception)
             {
-                WTSFreeMemory(ptrSrt);
+                WTSFreeMemory(ptrStart);
                 WTSCloseServer(hServer);
                 this.EventLog.WriteEntry("Request type: " + request_type + " failed for session id: " + session_id, EventLogEntryType.Error);
                 return "Unknown";
