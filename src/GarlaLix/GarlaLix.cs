@@ -444,14 +444,14 @@ namespace GarlaLix
 
                 // Left null when nothing has been renamed. A null concatenates as nothing, so the
                 // query gets no extra clause.
-                String DeviceExcludes2 = null;
+                String DeviceExcludes = null;
                 lock (mRenamedPrintersLock)
                 {
                     if (this.mRenamedPrinters.Count > 0)
                     {
                         String[] DevIds = new String[this.mRenamedPrinters.Count];
                         int DevIdIdx = 0;
-                        DeviceExcludes2 = " AND DeviceID != '";
+                        DeviceExcludes = " AND DeviceID != '";
                         foreach (KeyValuePair<string, string> pair in this.mRenamedPrinters)
                         {
                             DevIds.SetValue(EscapeWql(pair.Value) + "'", DevIdIdx);
@@ -459,22 +459,22 @@ namespace GarlaLix
                         }
                         // The prefix before the first name is set above, and Join puts it between the
                         // others. Names A and B give " AND DeviceID != 'A' AND DeviceID != 'B'".
-                        DeviceExcludes2 += String.Join(" AND DeviceID != '", DevIds);
+                        DeviceExcludes += String.Join(" AND DeviceID != '", DevIds);
                     }
                 }
 
-                String DeviceExcludes = null;
+                String DriverExcludes = null;
                 if (DoNotRenList.Count > 0)
                 {
-                    String[] co = new String[DoNotRenList.Count];
-                    int coidx = 0;
-                    DeviceExcludes = " AND DriverName != '";
+                    String[] DriverNames = new String[DoNotRenList.Count];
+                    int DriverNameIdx = 0;
+                    DriverExcludes = " AND DriverName != '";
                     foreach (string DnRename in DoNotRenList)
                     {
-                        co.SetValue(EscapeWql(DnRename.ToString()) + "'", coidx);
-                        coidx++;
+                        DriverNames.SetValue(EscapeWql(DnRename) + "'", DriverNameIdx);
+                        DriverNameIdx++;
                     }
-                    DeviceExcludes += String.Join(" AND DriverName != '", co);
+                    DriverExcludes += String.Join(" AND DriverName != '", DriverNames);
                 }
 
                 ConnectionOptions oConnection = new ConnectionOptions();
@@ -483,7 +483,7 @@ namespace GarlaLix
                 // Example: OnlyRenTS on, excluded driver X, renamed printer A gives "... WHERE
                 // PortName LIKE '%TS%' AND DriverName != 'X' AND DeviceID != 'A'". With OnlyRenTS
                 // off, '%%' matches every port.
-                string queryString = "SELECT DeviceID, Name, DriverName, PortName FROM Win32_Printer WHERE PortName LIKE '%" + PortType + "%'" + DeviceExcludes + DeviceExcludes2;
+                string queryString = "SELECT DeviceID, Name, DriverName, PortName FROM Win32_Printer WHERE PortName LIKE '%" + PortType + "%'" + DriverExcludes + DeviceExcludes;
                 ObjectQuery oObjectQuery = new ObjectQuery(queryString);
 
                 ManagementObjectSearcher oObjectSearcher = new ManagementObjectSearcher(oManagementScope, oObjectQuery);
@@ -520,14 +520,14 @@ namespace GarlaLix
                                 PrinterInfoCurrentName + " is: " + UserSID + "\r\nPrinter will be renamed to: "
                                 + PrinterInfoNewName);
                         }
-                        Object[] _PrinterInfoCurrentName = { (Object)PrinterInfoNewName };
+                        Object[] _PrinterInfoNewName = { PrinterInfoNewName };
                         ManagementClass printerClass = new ManagementClass("Win32_Printer");
                         ManagementBaseObject oParams = printerClass.GetMethodParameters("RenamePrinter");
                         oParams["NewPrinterName"] = PrinterInfoNewName;
-                        ManagementBaseObject oReturn = (ManagementBaseObject)oItem.InvokeMethod("RenamePrinter", oParams, null);
+                        ManagementBaseObject oReturn = oItem.InvokeMethod("RenamePrinter", oParams, null);
                         if (oReturn["returnValue"].ToString() != "0")
                         {
-                            // name already exists, delete the existing printer and do rename on _PrinterInfoCurrentName
+                            // name already exists, delete the existing printer and do rename on _PrinterInfoNewName
                             if (DeleteDuplicates == true)
                             {
                                 if (DEBUG_MODE)
@@ -539,7 +539,7 @@ namespace GarlaLix
                                 // tried again on the next pass.
                                 if (DeletePrinter(PrinterInfoNewName))
                                 {
-                                    oItem.InvokeMethod("RenamePrinter", _PrinterInfoCurrentName);
+                                    oItem.InvokeMethod("RenamePrinter", _PrinterInfoNewName);
                                     // Recording the final name makes the next query exclude this
                                     // printer.
                                     SetPrinterRenamed(SessID.ToString(), PrinterInfoNewName);
@@ -553,7 +553,7 @@ namespace GarlaLix
                                 // "Printer1" with the default " - Duplicate" becomes "Printer1 -
                                 // Duplicate".
                                 string newConflictName = PrinterInfoNewName + " " + AppendToDuplicates.Trim();
-                                Object[] _newConflictName = { (Object)newConflictName };
+                                Object[] _newConflictName = { newConflictName };
                                 if (DEBUG_MODE)
                                 {
                                     EventLog.WriteEntry("Name already exists, by rule of Append to Duplicates, renaming printer: " +
