@@ -701,7 +701,7 @@ namespace GarlaLix
                     this.DoNotRenList.Clear();
                     foreach (string psname in psnames)
                     {
-                        this.DoNotRenList.Add(psname.ToString());
+                        this.DoNotRenList.Add(psname);
                     }
                 }
                 key.Close();
@@ -793,8 +793,7 @@ namespace GarlaLix
                 System.Security.Principal.SecurityIdentifier sid =
                     (System.Security.Principal.SecurityIdentifier)
                         account.Translate(typeof(System.Security.Principal.SecurityIdentifier));
-                String sidString = sid.ToString();
-                return sidString;
+                return sid.ToString();
             }
             catch (Exception ex)
             {
@@ -837,24 +836,23 @@ namespace GarlaLix
             {
                 // The first comma-separated field of the Device value is taken as the printer
                 // name.
-                string[] temp = device.Split(new char[] { ',' });
+                string[] deviceFields = device.Split(new char[] { ',' });
                 // Session defaults are rewritten only when the user's default already carries the
                 // new name. The whole Device string is copied into every SessionDefaultDevices
                 // subkey.
-                if (temp[0] == NewName)
+                if (deviceFields[0] == NewName)
                 {
                     if (DEBUG_MODE)
                     {
-                        this.EventLog.WriteEntry("Default Printer match found: " + temp[0] + " == " + NewName + 
+                        this.EventLog.WriteEntry("Default Printer match found: " + deviceFields[0] + " == " + NewName + 
                         " going to set the new printer name as the default: " + NewName);
                     }
                     //Open registry Sessiondefaultdevices and change to the system printer name(existing)
                     Microsoft.Win32.RegistryKey SessionDefaultDevices = Microsoft.Win32.Registry.Users.OpenSubKey(sid + @"\Software\Microsoft\Windows NT\CurrentVersion\Windows\SessionDefaultDevices");
                     if (SessionDefaultDevices != null)
                     {
-                        string[] subkeys = new string[SessionDefaultDevices.GetSubKeyNames().Count()];
                         //store subkey names
-                        subkeys = SessionDefaultDevices.GetSubKeyNames();
+                        string[] subkeys = SessionDefaultDevices.GetSubKeyNames();
                         if (subkeys.Count() >= 1)
                         {
                             foreach (string name in subkeys)
